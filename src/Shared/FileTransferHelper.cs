@@ -9,15 +9,15 @@ namespace LorviNex.Shared
     // kullanır; böylece hedef tarafı dosyayı yeniden açıp hash'lerken gönderilen dosyayla uyuşur.
     public static class FileTransferHelper
     {
-        // Path.GetFileName ile yol kısmını atar, ardından Path.GetInvalidFileNameChars içindeki
-        // geçersiz karakterleri '_' ile değiştirir.
+        // Son '\\' veya '/' ayırıcısına kadar olan yol kısmını atar, ardından
+        // Path.GetInvalidFileNameChars içindeki geçersiz karakterleri '_' ile değiştirir.
         public static string SanitizeFileName(string rawName)
         {
-            // Path.GetFileName "..\cmd.exe" gibi traversal'lı girdiyi cmd.exe'ye indirger.
-            string name = Path.GetFileName(rawName ?? string.Empty).Trim();
-            // On .NET Framework, Path.GetFileName above throws ArgumentException for characters
-            // invalid in paths, so such input never reaches the replacement loop. Trim runs before
-            // this check, so a whitespace-only name also gets the default.
+            // "..\cmd.exe" gibi traversal'lı girdi cmd.exe'ye iner. Path.GetFileName yolda geçersiz
+            // karakterlerde .NET Framework'te hata attığı için yol elle ayrılır.
+            string name = rawName ?? string.Empty;
+            name = name.Substring(name.LastIndexOfAny(new[] { '\\', '/' }) + 1).Trim();
+            // Trim runs before this check, so a whitespace-only name also gets the default.
             if (string.IsNullOrEmpty(name))
             {
                 name = "dosya.bin";
