@@ -22,6 +22,7 @@ string framesDir = Path.GetFullPath("relay-frames"), filesDir = Path.GetFullPath
 int port = new Uri(ProtocolConstants.DefaultServerUrl).Port;
 var listener = new HttpListener();
 listener.Prefixes.Add($"http://localhost:{port}/");
+listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
 Console.WriteLine($"Relay stand-in on ws://localhost:{port}{ClientPath}; frames go to {framesDir}, files to {filesDir}. Type help.");
 _ = AcceptLoopAsync();
