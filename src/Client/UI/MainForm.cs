@@ -162,7 +162,7 @@ namespace LorviNex.Client.UI
                 if (_controller.IsInActiveSession)
                 {
                     var elapsed = DateTime.Now - _sessionStartedLocal;
-                    _lblSessionInfo.Text = $"Bağlı Uzman: {_controller.ConnectedOperatorName}   ·   {elapsed:mm\\:ss}";
+                    _lblSessionInfo.Text = $"Bağlı Uzman: {_controller.ConnectedOperatorName}   ·   {(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
                 }
             };
 
@@ -255,9 +255,9 @@ namespace LorviNex.Client.UI
                 RunUi(() =>
                 {
                     _sessionStartedLocal = DateTime.Now;
-                    // Starts at 00:00; the clock timer updates it every second from
+                    // Starts at 00:00:00; the clock timer updates it every second from
                     // _sessionStartedLocal.
-                    _lblSessionInfo.Text = $"Bağlı Uzman: {est.OperatorDisplayName}   ·   00:00";
+                    _lblSessionInfo.Text = $"Bağlı Uzman: {est.OperatorDisplayName}   ·   00:00:00";
                     _pnlActiveSession.Visible = true;
                     _sessionClockTimer.Start();
 
