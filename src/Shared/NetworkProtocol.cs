@@ -117,16 +117,16 @@ namespace LorviNex.Shared
             // that fits in uint, and draws at or above it are repeated. For range 9000: 4294967295
             // % 9000 = 5295, so maxAllowed = 4294962000.
             uint maxAllowed = uint.MaxValue - (uint.MaxValue % range);
-            uint rounded;
+            uint draw;
             do
             {
                 rng.GetBytes(buf);
-                rounded = BitConverter.ToUInt32(buf, 0);
+                draw = BitConverter.ToUInt32(buf, 0);
             }
-            while (rounded >= maxAllowed);
+            while (draw >= maxAllowed);
 
             // Every accepted draw maps evenly onto 0..range-1, then shifts up by minInclusive.
-            return (int)(minInclusive + (rounded % range));
+            return (int)(minInclusive + (draw % range));
         }
 
         /// <summary>
