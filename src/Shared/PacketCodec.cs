@@ -453,9 +453,9 @@ namespace LorviNex.Shared
                     ushort tw = r.ReadUInt16();
                     ushort th = r.ReadUInt16();
                     int len = r.ReadInt32();
-                    // 16 * 1024 * 1024 = 16,777,216 bytes is the per-tile limit. A negative or
-                    // larger length is treated as corrupt data.
-                    if (len < 0 || len > 16 * 1024 * 1024)
+                    // MaxPacketSizeBytes (16,777,216 bytes) is also the per-tile limit. A negative
+                    // or larger length is treated as corrupt data.
+                    if (len < 0 || len > ProtocolConstants.MaxPacketSizeBytes)
                         throw new InvalidDataException("Geçersiz tile boyutu: " + len);
                     byte[] jpeg = len > 0 ? r.ReadBytes(len) : new byte[0];
 
@@ -563,11 +563,11 @@ namespace LorviNex.Shared
         public static byte[] EncodeClipboardText(string text)
         {
             string safe = text ?? string.Empty;
-            // 256 * 1024 = 262,144 UTF-16 chars. Each encodes to at most 3 UTF-8 bytes, so the
-            // string body stays at or below 786,432 bytes.
-            if (safe.Length > 256 * 1024)
+            // MaxClipboardLength is 262,144 UTF-16 chars. Each encodes to at most 3 UTF-8 bytes, so
+            // the string body stays at or below 786,432 bytes.
+            if (safe.Length > ProtocolConstants.MaxClipboardLength)
             {
-                safe = safe.Substring(0, 256 * 1024);
+                safe = safe.Substring(0, ProtocolConstants.MaxClipboardLength);
             }
 
             return Build(PacketType.ClipboardText, w => WriteStr(w, safe));
