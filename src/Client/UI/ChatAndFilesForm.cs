@@ -35,12 +35,12 @@ namespace LorviNex.Client.UI
             BackColor = Color.White;
             Font = new Font("Segoe UI", 9.5f);
 
-            // 1. Header
+            // Header
             var pnlHeader = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = Color.FromArgb(15, 41, 74), Padding = new Padding(12, 8, 12, 8) };
             var lblHeaderInfo = new Label { Text = "Destek Sohbeti ve Dosya Aktarımı", ForeColor = Color.White, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
             pnlHeader.Controls.Add(lblHeaderInfo);
 
-            // 2. Transfer Toolbar
+            // Transfer Toolbar
             var pnlToolbar = new Panel { Dock = DockStyle.Top, Height = 76, BackColor = Color.FromArgb(248, 250, 252), Padding = new Padding(10, 8, 10, 8) };
 
             _btnSendFile = new Button { Text = "📁 Dosya Gönder", Location = new Point(10, 8), Size = new Size(140, 30), BackColor = Color.FromArgb(37, 99, 235), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
@@ -62,7 +62,7 @@ namespace LorviNex.Client.UI
 
             pnlToolbar.Controls.AddRange(new Control[] { _btnSendFile, _btnOpenFolder, _lblTransfer, _pbTransfer });
 
-            // 3. Input Panel (Bottom)
+            // Input Panel (Bottom)
             var pnlInput = new Panel { Dock = DockStyle.Bottom, Height = 52, Padding = new Padding(10, 8, 10, 10), BackColor = Color.FromArgb(241, 245, 249) };
             _btnSend = new Button { Text = "Gönder", Dock = DockStyle.Right, Width = 84, BackColor = Color.FromArgb(15, 41, 74), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), Cursor = Cursors.Hand };
             _btnSend.FlatAppearance.BorderSize = 0;
@@ -85,7 +85,7 @@ namespace LorviNex.Client.UI
             pnlInput.Controls.Add(pnlInputSpacer);
             pnlInput.Controls.Add(_btnSend);
 
-            // 4. Chat History
+            // Chat History
             _rtbChat = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Color.White, Font = new Font("Segoe UI", 9.5f), Padding = new Padding(8) };
 
             // Added first so it docks last and fills what the input panel, toolbar and header
